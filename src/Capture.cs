@@ -226,3 +226,62 @@ namespace VeldaFen {
         public void Dispose() { Rel(ref staging); Rel(ref dup); Rel(ref ctx); Rel(ref dev); }
     }
 }
+
+namespace VeldaFen {
+
+    // 화면을 더 가져올 수 없을 때. 찍는 쪽은 잡아서 다시 만든다.
+    internal sealed class GrabLostException : Exception {
+        public GrabLostException(string message) : base(message) { }
+    }
+
+    internal static class Grabbers {
+        // DXGI를 먼저 쓰고, 안 되면 GDI로 찍는다.
+        public static IGrabber Create(Rectangle monitor) {
+            try { return new DxgiGrabber(monitor); }
+            catch (Exception e) { Log.Write("DXGI 대신 GDI " + e.Message); }
+            return new GdiGrabber(monitor);
+        }
+    }
+
+    /// <summary>
+    /// Copies the monitor through GDI on every Next and compares the pixels with the last copy, so
+    /// Next is true only when the picture changed.
+    /// </summary>
+    internal sealed class GdiGrabber : IGrabber {
+        readonly Rectangle bounds;
+        readonly Bitmap shot;
+        byte[] last;
+        BitmapData locked;
+
+        public GdiGrabber(Rectangle monitor) {
+            bounds = monitor;
+            shot = new Bitmap(monitor.Width, monitor.Height, PixelFormat.Format32bppRgb);
+        }
+
+        public int W { get { return bounds.Width & ~1; } }
+        public int H { get { return bounds.Height & ~1; } }
+
+        public bool Next(int timeoutMs) {
+            try { using (Graphics g = Graphics.FromImage(shot)) g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size); }
+            catch (Exception e) { throw new GrabLostException("gdi " + e.Message); }
+            BitmapData d = shot.LockBits(new Rectangle(Point.Empty, shot.Size), ImageLockMode.ReadOnly, shot.PixelFormat);
+            var now = new byte[d.Stride * d.Height];
+            Marshal.Copy(d.Scan0, now, 0, now.Length);
+            shot.UnlockBits(d);
+            bool changed = last == null;
+            for (int i = 0; !changed && i < now.Length; i++) changed = now[i] != last[i];
+            last = now;
+            return changed;
+        }
+
+        public bool Lock(out IntPtr bits, out int stride) {
+            locked = shot.LockBits(new Rectangle(Point.Empty, shot.Size), ImageLockMode.ReadOnly, shot.PixelFormat);
+            bits = locked.Scan0; stride = locked.Stride;
+            return true;
+        }
+
+        public void Unlock() { shot.UnlockBits(locked); }
+
+        public void Dispose() { shot.Dispose(); }
+    }
+}

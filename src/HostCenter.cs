@@ -30,8 +30,9 @@ namespace VeldaFen
 
         /// <summary>
         /// Splits on either slash, drops empty, dot and dot-dot parts, replaces invalid characters
-        /// with an underscore and keeps only the last twelve parts; for example ../a/b:c. becomes
-        /// a\b_c, and a name that leaves nothing becomes a single fallback name.
+        /// with an underscore and keeps only the last twelve parts, joined with the platform's
+        /// separator; for example ../a/b:c. becomes a\b_c on Windows, and a name that leaves
+        /// nothing becomes a single fallback name.
         /// </summary>
         public static string SafeRelative(string name)
         {
@@ -47,7 +48,7 @@ namespace VeldaFen
             }
             if (parts.Count == 0) parts.Add("파일");
             if (parts.Count > 12) parts.RemoveRange(0, parts.Count - 12);
-            return string.Join("\\", parts.ToArray());
+            return string.Join(Path.DirectorySeparatorChar.ToString(), parts.ToArray());
         }
 
         public void Begin(byte[] p)
@@ -58,8 +59,8 @@ namespace VeldaFen
             uint id = (uint)Json.Int(meta, "id", 0);
             string rel = SafeRelative(Json.Str(meta, "name"));
             string target = Path.GetFullPath(Path.Combine(BaseDir, rel));
-            string root = Path.GetFullPath(BaseDir).TrimEnd('\\') + "\\";
-            // The trailing backslash on root stops a sibling folder whose name only starts with
+            string root = Path.GetFullPath(BaseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            // The trailing separator on root stops a sibling folder whose name only starts with
             // the base name from passing; a rejected target opens no stream, so later Data for
             // that id is dropped.
             if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return;

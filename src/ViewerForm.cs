@@ -97,7 +97,8 @@ namespace VeldaFen {
         readonly object gate = new object(), picGate = new object();
         /// <summary>
         /// had: the learner accepted at some point (for History); refused keeps the refusal text
-        /// from being replaced when the link then closes; active follows Activated/Deactivate.
+        /// from being replaced when the link then closes; active follows Activated/Deactivate and
+        /// the picture's focus.
         /// </summary>
         volatile bool had, refused, closed, active, filling;
         volatile string say = "연결하는 중…";
@@ -164,8 +165,11 @@ namespace VeldaFen {
             }
 
             // ---- 키 - 이 창이 앞에 있고 연결돼 있을 때만 붙잡아 보낸다 ----
+            // 창 관리자가 없으면 Activated가 오지 않으므로 그림판의 포커스도 함께 따른다.
             Activated += delegate { active = true; };
             Deactivate += delegate { active = false; };
+            pic.GotFocus += delegate { active = true; };
+            pic.LostFocus += delegate { active = false; };
             hook = new KeyHook();
             hook.Active = () => active && Connected;
             hook.OnKey = delegate(bool down, int vk, int scan, bool ext) {
@@ -198,7 +202,7 @@ namespace VeldaFen {
 
         void Send(byte type, byte[] body) { ViewerPeer s = Session; if (s != null && Connected) s.Send(type, body); }
 
-        public void SendClip(string text) { ViewerPeer s = Session; if (s != null && Connected) s.Send(4, text); }
+        public void SendClip(string text) { Send(4, Encoding.UTF8.GetBytes(text)); }
 
         internal void SendFiles(string[] paths) {
             ViewerPeer s = Session;
@@ -208,8 +212,7 @@ namespace VeldaFen {
         void SendChoice(int monitor, string q) {
             var o = new Dictionary<string, object>();
             o["monitor"] = Math.Max(0, monitor); o["quality"] = q;
-            ViewerPeer s = Session;
-            if (s != null && Connected) s.Send(19, Json.To(o));
+            Send(19, Encoding.UTF8.GetBytes(Json.To(o)));
         }
 
         void OnCall(string sid, string err) {

@@ -169,11 +169,11 @@ namespace VeldaFen
                     running = true;
                     // Datagrams from the direct path go through the same Handle, but errors there
                     // are only logged instead of closing the session; the last callback asks for a
-                    // key frame.
+                    // key frame and writes off the frames still unacknowledged on the old path.
                     StartP2P(shared, transcript, true,
                         delegate(byte[] um) { try { Handle(um); } catch (Exception x) { Log.Write("host udp " + x.Message); } },
                         null,
-                        delegate() { wantKey = true; });
+                        delegate() { wantKey = true; ackSeq = sentSeq; });
                     capThread = new Thread(CaptureLoop);
                     capThread.IsBackground = true;
                     capThread.Name = "capture";

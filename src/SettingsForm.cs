@@ -35,7 +35,11 @@ namespace VeldaFen {
                 // 같은 프로필로 트레이에 숨겨 다시 켠다. 켜진 뒤에만 이 창을 닫는다.
                 var psi = new ProcessStartInfo(Application.ExecutablePath, (Settings.Profile != "" ? "--profile \"" + Settings.Profile + "\" " : "") + "--tray");
                 psi.UseShellExecute = true; psi.Verb = "runas";
-                try { Process.Start(psi); Elevate = true; Close(); }
+                try {
+                    // 셸에 runas 동작이 없는 곳(Windows 밖)에서는 관리자 권한으로 켤 수 없다.
+                    if (Array.IndexOf(psi.Verbs, "runas") < 0) throw new PlatformNotSupportedException("runas");
+                    Process.Start(psi); Elevate = true; Close();
+                }
                 catch (Exception e) { Log.Write("관리자 권한 " + e.Message); note.Text = "관리자 권한으로 다시 켜지 못했어요."; }
             };
             var save = new Btn("저장", BtnKind.Primary); save.Font = Ui.F(16, true); save.SetBounds(312, 370, 120, 44);

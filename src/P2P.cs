@@ -140,7 +140,7 @@ namespace VeldaFen
 
         private void Take(byte[] d, IPEndPoint from)
         {
-            heard = Environment.TickCount;
+            heard = Clock.Ms;
             if (d[0] == Ping) { Put(from, Pong, 0, 0, 1, null, 0, 0); return; }
             if (d[0] == Pong)
             {
@@ -171,7 +171,7 @@ namespace VeldaFen
         /// Every half second: gives up on a silent other end, then probes or keeps alive.
         private void Tick()
         {
-            int now = Environment.TickCount;
+            int now = Clock.Ms;
             if (now - lastTick < 500) return;
             lastTick = now;
             if (ready && now - heard > 3000) { ready = false; Changed(); }

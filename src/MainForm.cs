@@ -315,8 +315,8 @@ namespace VeldaFen {
             tray.MouseClick += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowMain(); };
 
             // Hub events can arrive before the handle exists or after it is destroyed, and
-            // BeginInvoke throws then; such calls are dropped. SetVisibleCore creates the handle
-            // early so they are not lost at startup.
+            // BeginInvoke throws then; such calls are dropped. Program creates the handle before
+            // the hub starts so they are not lost at startup.
             App.Hub.Changed += delegate { try { BeginInvoke(new MethodInvoker(RefreshAll)); } catch { } };
             // Incoming sessions go straight to HostCenter.Accept and are not marshalled here.
             App.Hub.Incoming = delegate(string sid, string from) { HostCenter.Accept(App.Hub, sid, from); };

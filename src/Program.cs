@@ -35,10 +35,12 @@ namespace VeldaFen
             using (Bitmap b = Ui.Logo()) App.Icon = Icon.FromHandle(b.GetHicon());
             App.Hub = new Hub();
             LinkProtocol.Register();
-            App.Hub.Start();
-            Updater.Start();
+            // 허브와 업데이트 확인이 알리는 것을 놓치지 않도록 창의 핸들부터 만든다(Handle을 읽으면 만들어진다).
             var main = new MainForm();
             main.StartHidden = hidden;
+            IntPtr made = main.Handle;
+            App.Hub.Start();
+            Updater.Start();
             Listen(main);
             Application.Run(main);
             App.Hub.Stop();

@@ -197,16 +197,16 @@ namespace VeldaFen
                     break;
                 case 17:
                 {
-                    // 누름 상태를 잃어버리지 않도록 연결하지 않거나 [제어 끄기] 중에도 받아서 기억한다.
+                    // [조작 막기] 중에는 누름을 버리지만, 이 PC에 눌려 있는 키를 떼는 것은 보낸다.
                     bool down = p[1] != 0;
                     int vk = Bytes.U16(p, 2), scan = Bytes.U16(p, 4);
                     bool ext = p[6] != 0;
                     int packed = vk | scan << 16 | (ext ? 0x02000000 : 0);
                     lock (downKeys)
                     {
+                        if (!HostCenter.AllowInput && (down || !downKeys.Contains(packed))) return;
                         if (down) downKeys.Add(packed); else downKeys.Remove(packed);
                     }
-                    if (!HostCenter.AllowInput) return;
                     Input.Key(down, vk, scan, ext);
                     break;
                 }

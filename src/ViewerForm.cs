@@ -102,7 +102,7 @@ namespace VeldaFen {
         /// </summary>
         volatile bool had, refused, closed, active, filling;
         volatile string say = "연결하는 중…";
-        DateTime start;
+        DateTime start, end;
         /// <summary>
         /// Picture size, description generation and first frame number from message 1; the
         /// learner's pointer from message 3; the figures from 5 and 6 (pingRtt -1 until an echo).
@@ -243,7 +243,7 @@ namespace VeldaFen {
         internal void PathChanged() { Post(UpdateStatus); }
 
         internal void LinkClosed() {
-            Connected = false;
+            Connected = false; end = DateTime.Now;
             ViewerPeer s = Session;
             if (s != null) s.Close();
             recv.CloseAll();
@@ -424,7 +424,7 @@ namespace VeldaFen {
             ViewerPeer s = Session;
             if (s != null) s.Close();
             recv.CloseAll();
-            if (had) { History.Add(start, id, Learner, (int)(DateTime.Now - start).TotalSeconds); App.RefreshMain(); }
+            if (had) { History.Add(start, id, Learner, (int)((end > start ? end : DateTime.Now) - start).TotalSeconds); App.RefreshMain(); }
             base.OnFormClosed(e);
         }
     }

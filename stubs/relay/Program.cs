@@ -2,7 +2,8 @@
  * Stands in for the relay server that the program names in Settings.DefaultServer, which can't be
  * had. It speaks the Hub protocol on /ws (reg, call, knock, ping) and pairs data links
  * /ws?sid=S&role=h|v, passing every frame through to the other side unchanged. Files under
- * --download DIR are served under /download/ for the Updater.
+ * --download DIR are served under /download/ for the Updater, and the help link's page
+ * /?help=NUMBER redirects to priredor-remote:NUMBER.
  *   dotnet run --project stubs/relay -- --urls http://127.0.0.1:PORT [--code CODE]... [--download DIR]
  */
 using System.Collections.Concurrent;
@@ -34,6 +35,8 @@ if (download != null)
         RequestPath = "/download",
         ServeUnknownFileTypes = true
     });
+app.MapGet("/", (HttpContext ctx) =>
+    ctx.Request.Query["help"].ToString() is var h && h != "" ? Results.Redirect("priredor-remote:" + h) : Results.NotFound());
 app.Map("/ws", async (HttpContext ctx) =>
 {
     if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }

@@ -426,9 +426,11 @@ namespace VeldaFen {
                 helpAgain.Visible = App.HelpState.StartsWith("지금");
             }
 
-            // The list is rebuilt from scratch on every call. Layout is suspended so the rows are
-            // placed in one pass.
+            // The list is rebuilt from scratch on every call, and the old rows are disposed with
+            // their handles. Layout is suspended so the rows are placed in one pass.
+            var old = new Control[list.Controls.Count]; list.Controls.CopyTo(old, 0);
             list.SuspendLayout(); list.Controls.Clear();
+            foreach (Control c in old) if (c != empty) c.Dispose();
             int y = 0;
             bool any = App.Knocks.Count + Settings.Recents.Count > 0;
             // Leaves 18 pixels for a scrollbar when there are more than five rows. For example, 4

@@ -299,6 +299,7 @@ namespace VeldaFen
                     while (!done.WaitOne(20000)) l.SendText("{\"t\":\"ping\"}");
                 }
                 catch (Exception e) { Log.Write("서버 연결 " + e.Message); }
+                done.Close();
 
                 // Changed fires only when the state really switches, so a failed connect while
                 // already offline raises nothing.

@@ -1,8 +1,8 @@
 /*
  * Every six hours a background thread reads a version file next to the configured server, and if
  * it lists a version above 1.3.5, stores it in Newer. It installs only for a per-user copy with no
- * viewers or sessions open: the package is downloaded to the temp folder, its SHA-256 compared
- * with the listed one, then msiexec runs silently and the app restarts.
+ * viewers or sessions open, from an https server: the package is downloaded to the temp folder,
+ * its SHA-256 compared with the listed one, then msiexec runs silently and the app restarts.
  */
 using System;
 using System.Collections.Generic;
@@ -70,7 +70,8 @@ namespace VeldaFen {
                 if (ver == "" || Cmp(ver, "1.3.5") <= 0) return;
                 Newer = ver;
                 App.RefreshMain();
-                if (!Installed || msi == "" || msi.IndexOfAny(new char[] { '/', '\\' }) >= 0) return;
+                // 암호화되지 않은 주소에서 받은 파일은 깔지 않는다
+                if (!Installed || !Base.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || msi == "" || msi.IndexOfAny(new char[] { '/', '\\' }) >= 0) return;
                 // 버전은 숫자와 점만. 파일 이름과 명령줄에 들어간다
                 foreach (char ch in ver) if (!char.IsDigit(ch) && ch != '.') return;
                 // 깔다가 실패한 버전은 다시 깔지 않는다

@@ -29,14 +29,13 @@ namespace VeldaFen {
                                 string rel = f.Substring(basePath.Length).TrimStart('\\', '/').Replace('\\', '/');
                                 // 읽을 수 없는 파일 하나는 건너뛰고 나머지는 계속 보낸다.
                                 try { One(p, f, rel, note); }
-                                catch (Exception e) { Log.Write("파일 보내기 " + e.Message); if (note != null) note("파일을 보내지 못했어요"); }
+                                catch (Exception e) { Failed(e, note); }
                             }
                         } else if (File.Exists(path)) {
                             One(p, path, Path.GetFileName(path), note);
                         }
                     } catch (Exception e) {
-                        Log.Write("파일 보내기 " + e.Message);
-                        if (note != null) note("파일을 보내지 못했어요");
+                        Failed(e, note);
                     }
                 }
             }) { IsBackground = true }.Start();
@@ -48,10 +47,14 @@ namespace VeldaFen {
                 all.AddRange(Directory.GetFiles(dir));
                 foreach (string d in Directory.GetDirectories(dir)) Files(d, all, note);
             } catch (Exception e) {
-                Log.Write("파일 보내기 " + e.Message);
-                if (note != null) note("파일을 보내지 못했어요");
+                Failed(e, note);
             }
             return all;
+        }
+
+        static void Failed(Exception e, Action<string> note) {
+            Log.Write("파일 보내기 " + e.Message);
+            if (note != null) note("파일을 보내지 못했어요");
         }
 
         static void One(Peer p, string path, string rel, Action<string> note) {

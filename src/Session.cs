@@ -110,8 +110,7 @@ namespace VeldaFen
                     Handshake(m);
                     return;
                 }
-                byte[] nd = sec.Open(m);
-                Handle(nd);
+                Handle(sec.Open(m));
             }
             catch (Exception x) { Log.Write("host msg " + x.Message); Close(); }
         }
@@ -215,10 +214,10 @@ namespace VeldaFen
                     // An ack carries the last frame number received and echoes the send timestamp
                     // from that frame's header.
                     ackSeq = (int)Bytes.U32(p, 1);
-                    int now = Clock.Ms - (int)Bytes.U32(p, 5);
+                    int sample = Clock.Ms - (int)Bytes.U32(p, 5);
                     // Samples outside 0..59999 ms are discarded, and the rest are blended in by a
                     // quarter: rtt 50 with a 130 ms sample becomes (150 + 130) / 4 = 70.
-                    if (now >= 0 && now < 60000) rtt = (rtt * 3 + now) / 4;
+                    if (sample >= 0 && sample < 60000) rtt = (rtt * 3 + sample) / 4;
                     break;
                 }
                 case 19:
@@ -320,7 +319,7 @@ namespace VeldaFen
             int curMon = -1;
             int fps = 30;
             int maxBps = 0, minBps = 400000;
-            int sendNext = 0;
+            int grabbedAt = 0;
             int statAt = Clock.Ms, reportAt = 0, encodedAt = 0;
             int burst = 0;
             int lastShape = -1, lastCurX = -1, lastCurY = -1;
@@ -463,7 +462,7 @@ namespace VeldaFen
                         // Frames are paced from when the last grab started, 33 ms apart at 30 fps,
                         // and each sleep is capped at 8 ms so the cursor and flags are checked
                         // again within that time.
-                        int wait = 1000 / fps - (now - sendNext);
+                        int wait = 1000 / fps - (now - grabbedAt);
                         if (wait > 1) { System.Threading.Thread.Sleep(Math.Min(wait, 8)); continue; }
 
                         int t0 = Clock.Ms;
@@ -493,9 +492,9 @@ namespace VeldaFen
                             data = enc.Encode(scan, stride, out key);
                         }
                         finally { g.Unlock(); }
-                        // sendNext takes the grab start time, so encode time counts toward the
+                        // grabbedAt takes the grab start time, so encode time counts toward the
                         // frame interval.
-                        sendNext = t0;
+                        grabbedAt = t0;
                         encodedAt = Clock.Ms;
                         encMs += encodedAt - t0;
                         encN++;

@@ -194,7 +194,7 @@ namespace VeldaFen {
             left.SetBounds(0, 0, 380, 540); left.BackColor = Ui.Side;
             // Draws the divider on the panel's right edge and scales the logo into a 44×44 box.
             left.Paint += (s, e) => { using (var pen = new Pen(Ui.Line)) e.Graphics.DrawLine(pen, left.Width - 1, 0, left.Width - 1, left.Height);
-                e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 e.Graphics.DrawImage(logo, new Rectangle(34, 30, 44, 44)); };
             Controls.Add(left);
             Lbl(left, "telravia 원격 도우미", 20, true, Ui.Ink, 88, 38);

@@ -456,14 +456,14 @@ namespace VeldaFen
                         {
                             // While congested no frame is grabbed, and the short sleep returns to
                             // the top so acks and stats are checked again.
-                            System.Threading.Thread.Sleep(4);
+                            Thread.Sleep(4);
                             continue;
                         }
                         // Frames are paced from when the last grab started, 33 ms apart at 30 fps,
                         // and each sleep is capped at 8 ms so the cursor and flags are checked
                         // again within that time.
                         int wait = 1000 / fps - (now - grabbedAt);
-                        if (wait > 1) { System.Threading.Thread.Sleep(Math.Min(wait, 8)); continue; }
+                        if (wait > 1) { Thread.Sleep(Math.Min(wait, 8)); continue; }
 
                         int t0 = Clock.Ms;
                         // Next reports whether the screen changed. A change arms five follow-up
@@ -519,7 +519,7 @@ namespace VeldaFen
                         if (g != null) g.Dispose();
                         g = null;
                         if (!lost) { lost = true; SendNotice(); }
-                        System.Threading.Thread.Sleep(300);
+                        Thread.Sleep(300);
                     }
                 }
             }
